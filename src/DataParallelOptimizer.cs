@@ -1,0 +1,102 @@
+using Axiom.Core;
+using Axiom.Memory;
+
+namespace Axiom.Optim;
+
+/// <summary>
+/// Synchronous data-parallel training (RSI-04 §3.3.2): averages gradients across ranks
+/// <i>between</i> backward and optimizer step.
+/// </summary>
+/// <remarks>
+/// <b>Phase 7 deviation.</b> Averaging goes through <see cref="ICollective.AllReduceMean"/> as one
+/// coalesced batch of independent operations — <b>not</b> <c>TensorIterator</c>'s autograd-aware
+/// <c>AllReduceScaled</c>. The AD graph ends at the gradient accumulation, so the backward of a
+/// collective op cannot propagate to pre-backward leaves; differentiable collectives are deferred to
+/// Phase 12. The batched start/complete shape preserves the deferred-handle shape the north star's
+/// hook API points at.
+/// </remarks>
+public sealed class DataParallelOptimizer
+{
+    private readonly IReadOnlyList<Parameter> parameters;
+    private readonly ICollective collective;
+    private readonly Action zeroGrad;
+    private readonly Action step;
+
+    /// <summary>
+    /// Creates a data-parallel optimizer over a rank's replica.
+    /// </summary>
+    /// <param name="replica">The rank's replicated parameter source; its gradients are averaged before the step.</param>
+    /// <param name="collective">This rank's collective.</param>
+    /// <param name="zeroGrad">The inner optimizer's zero-gradient action.</param>
+    /// <param name="step">The inner optimizer's step action; every rank applies the same averaged gradients.</param>
+    public DataParallelOptimizer(IParameterSource replica, ICollective collective, Action zeroGrad, Action step)
+    {
+        ArgumentNullException.ThrowIfNull(replica);
+        ArgumentNullException.ThrowIfNull(collective);
+        ArgumentNullException.ThrowIfNull(zeroGrad);
+        ArgumentNullException.ThrowIfNull(step);
+        // The parameter list is captured once; parameters added to the replica later are not
+        // averaged.
+        parameters = replica.Parameters();
+        this.collective = collective;
+        this.zeroGrad = zeroGrad;
+        this.step = step;
+    }
+
+    /// <summary>Gets this rank's identifier.</summary>
+    public int Rank => collective.Rank;
+
+    /// <summary>Gets the number of ranks in the collective.</summary>
+    public int WorldSize => collective.WorldSize;
+
+    /// <summary>Clears the gradients of this rank's replica through the inner optimizer.</summary>
+    public void ZeroGrad() => zeroGrad();
+
+    /// <summary>
+    /// Averages the replica's gradients across ranks and performs the inner optimizer's step. Every
+    /// rank must call this after backward; parameters without a gradient on any rank are skipped by
+    /// all ranks uniformly.
+    /// </summary>
+    public void Step()
+    {
+        // No-grad keeps the averaging and override from being recorded in the autograd graph.
+        using var nograd = new NoGradScope();
+        using var scope = new DisposeScope();
+
+        // Only parameters that have a gradient are sent; index i of averaged matches index i of
+        // targets.
+        var live = new List<Tensor>(parameters.Count);
+        var targets = new List<Parameter>(parameters.Count);
+        foreach (Parameter parameter in parameters)
+        {
+            Tensor? gradient = parameter.Gradient();
+            if (gradient is not null)
+            {
+                live.Add(gradient);
+                targets.Add(parameter);
+            }
+        }
+
+        // Every rank must pass the same tensors in the same order, or the reduction pairs
+        // mismatched gradients.
+        IReadOnlyList<Tensor> averaged = collective.AllReduceMean(live);
+        for (int i = 0; i < targets.Count; i++)
+        {
+            targets[i].OverrideGradient(averaged[i]);
+        }
+
+        try
+        {
+            // The inner optimizer reads the averaged overrides instead of the local gradients.
+            step();
+        }
+        finally
+        {
+            // The overrides alias single-use AllReduceMean outputs; never leak them past the step.
+            foreach (Parameter target in targets)
+            {
+                target.OverrideGradient(null);
+            }
+        }
+    }
+}
