@@ -1,0 +1,46 @@
+using Axiom.Core;
+using Axiom.Memory;
+
+namespace Axiom.Optim.Tests;
+
+public class DataParallelTests
+{
+    [Fact]
+    public void RanksStepWithTheAveragedGradient()
+    {
+        var weights = new double[2];
+        var local = new double[2];
+        double[] targets = [1, 3];
+        DataParallel.Run(2, (rank, collective) =>
+        {
+            Parameter w = Model.Weight(0);
+            var sgd = new Sgd([w], 0.1);
+            var optimizer = new DataParallelOptimizer(new Model(w), collective, sgd.ZeroGrad, sgd.Step);
+            optimizer.ZeroGrad();
+            Model.Distance(w, targets[rank]).Backward();
+            optimizer.Step();
+            weights[rank] = Model.Read(w);
+            local[rank] = w.Gradient()!.Item();
+        });
+
+        // Gradients −2 and −6 average to −4, so both replicas move to 0.4 and keep their own gradients.
+        Assert.All(weights, w => Assert.Equal(0.4, w, 12));
+        Assert.Equal([-2.0, -6.0], local);
+    }
+
+    [Fact]
+    public void ASeededRunGivesEachRankItsOwnRepeatableRandomState()
+    {
+        double[] Draw()
+        {
+            var draws = new double[2];
+            DataParallel.Run(2, 42, (rank, _) => draws[rank] = RandomStateScope.Current.NextDouble());
+            return draws;
+        }
+
+        double[] first = Draw();
+        Assert.Equal(first, Draw());
+        Assert.NotEqual(first[0], first[1]);
+    }
+
+}
