@@ -88,10 +88,11 @@ public sealed class Sgd : Optimizer, IDisposable
             }
 
             var gradient = rawGradient;
-            using var decayed = weightDecay == 0 ? null : rawGradient.Clone();
+            using var decayed = weightDecay == 0 && !nesterov ? null : rawGradient.Clone();
             if (decayed is not null)
             {
-                // Decay is added to a clone, so the parameter's own gradient stays untouched.
+                // Decay, and Nesterov's look-ahead below, go into a clone, so the parameter's own gradient stays
+                // untouched.
                 decayed.AddScaledInPlace(parameter.Value, weightDecay);
                 gradient = decayed;
             }
@@ -114,8 +115,7 @@ public sealed class Sgd : Optimizer, IDisposable
 
                 if (nesterov)
                 {
-                    // Nesterov uses g + momentum * v; this changes gradient in place, which is the
-                    // raw gradient when no weight decay applies.
+                    // Nesterov uses g + momentum * v, built in place in the clone.
                     gradient.AddScaledInPlace(velocity, momentum);
                 }
                 else

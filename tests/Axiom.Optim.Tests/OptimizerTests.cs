@@ -25,6 +25,18 @@ public class OptimizerTests
         Assert.Equal(expected, Model.Read(w), 12);
     }
 
+    [Fact]
+    public void NesterovStepLeavesTheGradientAsBackwardComputedIt()
+    {
+        Parameter w = Model.Weight(0);
+        Model.Distance(w, 3).Backward();
+
+        new Sgd([w], 0.1, momentum: 0.9, nesterov: true).Step();
+
+        Assert.Equal(1.14, Model.Read(w), 12);
+        Assert.Equal([-6.0], w.Gradient()!.ToArray());
+    }
+
     [Theory]
     [InlineData(0, 0, false)]
     [InlineData(0.1, 0, false)]
