@@ -101,25 +101,27 @@ public sealed class SingleProcessCollective : IDisposable
     private Tensor[] Reduce(int count)
     {
         var reduced = new Tensor[count];
+        // A detached rank's slot stays empty, so the mean is taken over the ranks that contributed.
+        var contributed = staging.OfType<IReadOnlyList<Tensor>>().ToArray();
         for (var i = 0; i < count; i++)
         {
             // Summation always runs in rank order from a clone, so all ranks get bitwise-equal
             // results and the staged inputs are left unchanged.
-            var sum = staging[0]![i].Clone();
-            for (var worker = 1; worker < worldSize; worker++)
+            var sum = contributed[0][i].Clone();
+            for (var worker = 1; worker < contributed.Length; worker++)
             {
                 // Each intermediate sum is disposed once the next one is built, so only the final
                 // mean survives.
                 using (var previous = sum)
                 {
-                    sum = previous.Add(staging[worker]![i]);
+                    sum = previous.Add(contributed[worker][i]);
                 }
             }
 
-            // A single worker returns a plain copy, skipping the multiply by 1.
-            if (worldSize > 1)
+            // A single contributor returns a plain copy, skipping the multiply by 1.
+            if (contributed.Length > 1)
             {
-                sum.MultiplyInPlace(1.0 / worldSize);
+                sum.MultiplyInPlace(1.0 / contributed.Length);
             }
 
             reduced[i] = sum;

@@ -43,4 +43,23 @@ public class DataParallelTests
         Assert.NotEqual(first[0], first[1]);
     }
 
+    [Fact]
+    public void AFailingRanksOwnExceptionIsRethrown()
+    {
+        var reduced = new double[1];
+        var exception = Assert.Throws<InvalidOperationException>(() => DataParallel.Run(2, (rank, collective) =>
+        {
+            if (rank == 1)
+            {
+                throw new InvalidOperationException("rank 1 failed");
+            }
+
+            Tensor value = Tensor.Zeros([1]);
+            value.AddInPlace(5);
+            reduced = collective.AllReduceMean([value])[0].ToArray();
+        }));
+
+        Assert.Equal("rank 1 failed", exception.Message);
+        Assert.Equal([5.0], reduced);
+    }
 }
