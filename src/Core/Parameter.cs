@@ -36,10 +36,7 @@ public sealed class Parameter
             return;
         }
 
-        for (int i = 0; i < gradient.Length; i++)
-        {
-            gradient[i] += contribution[i];
-        }
+        Tensor.AddInto(gradient, contribution);
     }
 
     internal void ClearGradient() => gradient = null;

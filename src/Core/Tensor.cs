@@ -278,7 +278,7 @@ public sealed class Tensor : IDisposable
         return result;
     }
 
-    private static void AddInto(double[] sum, double[] addend)
+    internal static void AddInto(double[] sum, double[] addend)
     {
         for (int i = 0; i < sum.Length; i++)
         {
