@@ -63,16 +63,20 @@ public sealed class DataParallelOptimizer
         using var nograd = new NoGradScope();
         using var scope = new DisposeScope();
 
-        // Only parameters that have a gradient are sent; index i of averaged matches index i of
-        // targets.
+        // Ranks first average a flag per parameter, so every rank sends the parameters that have a
+        // gradient on any rank, zeros where it has none locally; index i of averaged matches index i
+        // of targets.
+        IReadOnlyList<Tensor> anywhere = collective.AllReduceMean(
+            [.. parameters.Select(parameter => Tensor.Zeros([1]).FullLike(parameter.Gradient() is null ? 0 : 1))]);
         var live = new List<Tensor>(parameters.Count);
         var targets = new List<Parameter>(parameters.Count);
+        int index = 0;
         foreach (Parameter parameter in parameters)
         {
             Tensor? gradient = parameter.Gradient();
-            if (gradient is not null)
+            if (anywhere[index++].Item() > 0)
             {
-                live.Add(gradient);
+                live.Add(gradient ?? Tensor.Zeros([.. parameter.Value.Shape]));
                 targets.Add(parameter);
             }
         }

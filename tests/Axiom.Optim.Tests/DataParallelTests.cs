@@ -29,6 +29,33 @@ public class DataParallelTests
     }
 
     [Fact]
+    public void AGradientMissingOnOneRankCountsAsZeroAndOneMissingOnEveryRankIsSkipped()
+    {
+        var weights = new double[2];
+        var unused = new double[2];
+        DataParallel.Run(2, (rank, collective) =>
+        {
+            Parameter w = Model.Weight(0);
+            Parameter u = Model.Weight(1);
+            var sgd = new Sgd([w, u], 0.1, weightDecay: 0.5);
+            var optimizer = new DataParallelOptimizer(new Model(w, u), collective, sgd.ZeroGrad, sgd.Step);
+            optimizer.ZeroGrad();
+            if (rank == 0)
+            {
+                Model.Distance(w, 1).Backward();
+            }
+
+            optimizer.Step();
+            weights[rank] = Model.Read(w);
+            unused[rank] = Model.Read(u);
+        });
+
+        // Rank 0's −2 and rank 1's missing gradient average to −1; u has no gradient anywhere, so no decay moves it.
+        Assert.All(weights, w => Assert.Equal(0.1, w, 12));
+        Assert.Equal([1.0, 1.0], unused);
+    }
+
+    [Fact]
     public void ASeededRunGivesEachRankItsOwnRepeatableRandomState()
     {
         double[] Draw()
