@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Axiom.Optim;
 
 /// <summary>
-/// The <c>keep_last_n</c> / <c>keep_best</c> rotation policy described in ROADMAP Phase 5.4:
+/// The <c>keep_last_n</c> / <c>keep_best</c> rotation policy:
 /// a directory manifest of checkpoints, pruned to the newest <see cref="CheckpointOptions.KeepLast"/>
 /// plus the best-so-far on <see cref="CheckpointOptions.Monitor"/>.
 /// </summary>
@@ -212,7 +212,7 @@ public sealed class CheckpointManager
 }
 
 /// <summary>
-/// Rotation policy for <see cref="CheckpointManager"/> (RSI-04 §3.1.5): the resource description of
+/// Rotation policy for <see cref="CheckpointManager"/>: the resource description of
 /// what to retain.
 /// </summary>
 public sealed class CheckpointOptions

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Axiom.Optim;
 
 /// <summary>
-/// Logs epoch summaries as plain lines, throttled to every <c>logEvery</c>th epoch (RSI-04 §3.2.8).
+/// Logs epoch summaries as plain lines, throttled to every <c>logEvery</c>th epoch.
 /// End-of-run resource representation, not framework diagnostics.
 /// </summary>
 public sealed class ConsoleTrainingLogger : ITrainingCallback

@@ -1,8 +1,8 @@
 namespace Axiom.Optim;
 
 /// <summary>
-/// Cosine annealing from a peak learning rate down to a final rate over a fixed number of steps
-/// (RSI-04 §3.5.2): <c>lr_min + (lr_peak - lr_min) * ½ * (1 + cos(π · tNorm))</c>.
+/// Cosine annealing from a peak learning rate down to a final rate over a fixed number of steps:
+/// <c>lr_min + (lr_peak - lr_min) * ½ * (1 + cos(π · tNorm))</c>.
 /// </summary>
 public sealed class CosineSchedule : ILrSchedule
 {

@@ -4,16 +4,15 @@ using Axiom.Memory;
 namespace Axiom.Optim;
 
 /// <summary>
-/// Synchronous data-parallel training (RSI-04 §3.3.2): averages gradients across ranks
+/// Synchronous data-parallel training: averages gradients across ranks
 /// <i>between</i> backward and optimizer step.
 /// </summary>
 /// <remarks>
-/// <b>Phase 7 deviation.</b> Averaging goes through <see cref="ICollective.AllReduceMean"/> as one
+/// Averaging goes through <see cref="ICollective.AllReduceMean"/> as one
 /// coalesced batch of independent operations — <b>not</b> <c>TensorIterator</c>'s autograd-aware
 /// <c>AllReduceScaled</c>. The AD graph ends at the gradient accumulation, so the backward of a
-/// collective op cannot propagate to pre-backward leaves; differentiable collectives are deferred to
-/// Phase 12. The batched start/complete shape preserves the deferred-handle shape the north star's
-/// hook API points at.
+/// collective op cannot propagate to pre-backward leaves; differentiable collectives are deferred.
+/// The batched start/complete shape preserves the deferred-handle shape of a hook API.
 /// </remarks>
 public sealed class DataParallelOptimizer
 {

@@ -2,7 +2,7 @@ namespace Axiom.Optim;
 
 /// <summary>
 /// Grows the scale after a run of overflow-free steps and backs off multiplicatively on overflow,
-/// backing off before growing (RSI-04 §3.3.5).
+/// backing off before growing.
 /// </summary>
 public sealed class DynamicLossScaler : LossScaler
 {

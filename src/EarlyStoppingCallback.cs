@@ -1,7 +1,7 @@
 namespace Axiom.Optim;
 
 /// <summary>
-/// Stops training when a monitored metric stops improving (RSI-04 §3.1.6).
+/// Stops training when a monitored metric stops improving.
 /// </summary>
 /// <remarks>
 /// Observes via the callback channel and signals the trainer's cooperative stop — it does not throw.

@@ -5,14 +5,13 @@ namespace Axiom.Optim;
 
 /// <summary>
 /// An exponential moving average of a parameter set's weights: a host-owned shadow tensor per
-/// parameter, advanced as <c>s ← γs + (1 − γ)w</c> (RSI-04 §3.5.5).
+/// parameter, advanced as <c>s ← γs + (1 − γ)w</c>.
 /// </summary>
 /// <remarks>
-/// <b>The shadow is an assignable host state, not a buffer:</b> RSI-04 §5.2 sets the rule that buffers
-/// are the device-property / incidental-state gate, and an EMA is algorithmic training state —
-/// assignable and checkpointable. The source contract's <c>CompileUpdates</c> variants are
-/// deliberately deferred (ROADMAP Non-goals: compilation is decided to be canonically a Phase 8
-/// concern).
+/// <b>The shadow is an assignable host state, not a buffer:</b> buffers are the device-property /
+/// incidental-state gate, and an EMA is algorithmic training state — assignable and
+/// checkpointable. <c>CompileUpdates</c> variants are deliberately left out: compilation is a
+/// separate concern.
 /// </remarks>
 public sealed class Ema : IDisposable
 {

@@ -1,7 +1,7 @@
 namespace Axiom.Optim;
 
 /// <summary>
-/// The end-of-run resource record naming torch, seed, device, and dtype (RSI-04 §3.6) — denormalized
+/// The end-of-run resource record naming torch, seed, device, and dtype — denormalized
 /// shape: captured from the public descriptors and accelerator sequencing points at construction, then
 /// owned independently of any scopes.
 /// </summary>

@@ -4,15 +4,15 @@ using Axiom.Memory;
 namespace Axiom.Optim;
 
 /// <summary>
-/// Per-step losses of an adversarial update (RSI-04 §3.4.4).
+/// Per-step losses of an adversarial update.
 /// </summary>
 /// <param name="DiscriminatorLoss">The discriminator loss.</param>
 /// <param name="GeneratorLoss">The generator loss.</param>
 public readonly record struct GanStepResult(double DiscriminatorLoss, double GeneratorLoss);
 
 /// <summary>
-/// One adversarial update per batch: the discriminator updates first, then the generator (RSI-04
-/// §3.4.4) — a loss-order convention, not a requirement of the construct. Optimizers stay independent
+/// One adversarial update per batch: the discriminator updates first, then the generator — a
+/// loss-order convention, not a requirement of the construct. Optimizers stay independent
 /// (each its own parameter source and step); the trainer owns no parameters.
 /// </summary>
 public sealed class GanTrainer
