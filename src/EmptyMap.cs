@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+
 namespace Axiom.Optim;
 
 /// <summary>
@@ -8,9 +10,9 @@ internal static class EmptyMap
     /// <summary>
     /// One shared instance per type, so callers must not try to cast these back to a mutable map.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyDictionary<string, object> OfObject { get; } =
-        System.Collections.ObjectModel.ReadOnlyDictionary<string, object>.Empty;
+    public static IReadOnlyDictionary<string, object> OfObject { get; } =
+        ReadOnlyDictionary<string, object>.Empty;
 
-    public static System.Collections.Generic.IReadOnlyDictionary<string, double> OfDouble { get; } =
-        System.Collections.ObjectModel.ReadOnlyDictionary<string, double>.Empty;
+    public static IReadOnlyDictionary<string, double> OfDouble { get; } =
+        ReadOnlyDictionary<string, double>.Empty;
 }

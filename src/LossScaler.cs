@@ -19,6 +19,6 @@ public abstract class LossScaler
         ArgumentNullException.ThrowIfNull(loss);
         // The scale is applied as a filled tensor of the loss's shape and type, so the result
         // stays in the autograd graph.
-        return loss.Mul(loss.FullLike((Scalar)Scale));
+        return loss.Mul(loss.FullLike(Scale));
     }
 }

@@ -71,17 +71,17 @@ public sealed class RmsProp : Optimizer, IDisposable
         for (var i = 0; i < Parameters.Count; i++)
         {
             var value = Parameters[i].Value;
-            var ofShape = value.Shape.ToArray();
-            squareAverages[i] = Tensor.Zeros(ofShape, value.Dtype, value.Device);
+            var shape = value.Shape.ToArray();
+            squareAverages[i] = Tensor.Zeros(shape, value.Dtype, value.Device);
 
             if (centered)
             {
-                gradientAverages[i] = Tensor.Zeros(ofShape, value.Dtype, value.Device);
+                gradientAverages[i] = Tensor.Zeros(shape, value.Dtype, value.Device);
             }
 
             if (momentum != 0)
             {
-                momentumBuffers[i] = Tensor.Zeros(ofShape, value.Dtype, value.Device);
+                momentumBuffers[i] = Tensor.Zeros(shape, value.Dtype, value.Device);
             }
         }
     }
